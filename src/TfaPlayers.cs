@@ -45,7 +45,7 @@ internal static class TfaPlayers
 	private static void Names()
 	{
 		var ps = SplitAccess.Players;
-		if (ps == null) return;
+		if (ps == null || Online.Active) return;   // online guests were named by Online.Begin_Prefix
 		// Seat 1 is skipped, and only seats 2 through Count are renamed, bounded by the array
 		// length.
 		for (int i = 2; i < ps.Length && i <= SplitAccess.Count; i++)
