@@ -91,6 +91,8 @@ namespace PeakSplitScreen
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void Continue()
         {
+            // Four players only have the quarters, so there is no layout to pick: launch straight away.
+            if (joined.Count >= 4) { Launch(); return; }
             step = Step.Layout;
             beganFrame = Time.frameCount;
             Show();
