@@ -1,4 +1,4 @@
-// Stand-in for the split-screen mod (PEAK Local Split Screen, namespace PeakSplitScreen): the per-seat player
+// Stand-in for the split-screen mod (namespace PeakSplitScreen): the per-seat player
 // context, which seat owns a component, and the room step before split screen starts.
 using System.Runtime.CompilerServices;
 using Photon.Pun;

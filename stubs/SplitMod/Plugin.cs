@@ -1,4 +1,4 @@
-// Stand-in for the split-screen mod (PEAK Local Split Screen, namespace PeakSplitScreen): the BepInEx plug-in,
+// Stand-in for the split-screen mod (namespace PeakSplitScreen): the BepInEx plug-in,
 // which makes the join screen's runner and the mod's per-frame driver.
 using BepInEx;
 using Photon.Pun;

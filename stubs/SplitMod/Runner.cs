@@ -1,4 +1,4 @@
-// Stand-in for the split-screen mod (PEAK Local Split Screen, namespace PeakSplitScreen): the join screen's
+// Stand-in for the split-screen mod (namespace PeakSplitScreen): the join screen's
 // runner (pads joining, layout choice, launch) and the screen itself.
 using System.Collections.Generic;
 using System.Linq;

@@ -1,4 +1,4 @@
-// Stand-in for the split-screen mod (PEAK Local Split Screen, namespace PeakSplitScreen): the split state by
+// Stand-in for the split-screen mod (namespace PeakSplitScreen): the split state by
 // seat (1-4), starting and stopping split screen, viewports, HUD frames, player 1's input pin and repairs.
 using System;
 using System.Collections.Generic;

@@ -72,7 +72,7 @@ public class LoadTests
         var dir = Path.Combine(AddOn.ConfigDir, "no-split");
         var (code, output) = AddOn.RunHost("--no-split", "--config", dir, "--frames", "10");
         Assert.True(code == 0, output);
-        Assert.Contains("[Warning:Split Screen Plus] PEAK Local Split Screen isn't installed", output);
+        Assert.Contains("isn't installed (or is a different version)", output);
         Assert.Contains("[Info   :Split Screen Plus] Split-screen guests: ready", output);
         Assert.DoesNotContain("loaded. Keyboard player 1", output);
         Assert.DoesNotContain("peak.splitscreen", output);
