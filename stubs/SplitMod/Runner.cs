@@ -192,29 +192,29 @@ namespace PeakSplitScreen
             return new Ribbon { rt = (RectTransform)img.transform, text = t };
         }
 
-        static Image Box(Transform parent, string name, Vector2 pos, Vector2 size, Color c, string label, out TextMeshProUGUI t)
+        static GameObject Child(Transform parent, string name, Vector2 pos, Vector2 size)
         {
             var go = new GameObject(name, typeof(RectTransform));
             go.transform.SetParent(parent, false);
             var rt = (RectTransform)go.transform;
             rt.anchoredPosition = pos;
             rt.sizeDelta = size;
-            var img = go.AddComponent<Image>();
+            return go;
+        }
+
+        static Image Box(Transform parent, string name, Vector2 pos, Vector2 size, Color c, string label, out TextMeshProUGUI t)
+        {
+            var img = Child(parent, name, pos, size).AddComponent<Image>();
             img.color = c;
             img.raycastTarget = false;
-            t = Text(go.transform, "Label", Vector2.zero, size, 36);
+            t = Text(img.transform, "Label", Vector2.zero, size, 36);
             t.text = label;
             return img;
         }
 
         static TextMeshProUGUI Text(Transform parent, string name, Vector2 pos, Vector2 size, float fs)
         {
-            var go = new GameObject(name, typeof(RectTransform));
-            go.transform.SetParent(parent, false);
-            var rt = (RectTransform)go.transform;
-            rt.anchoredPosition = pos;
-            rt.sizeDelta = size;
-            var t = go.AddComponent<TextMeshProUGUI>();
+            var t = Child(parent, name, pos, size).AddComponent<TextMeshProUGUI>();
             t.font = font;
             t.fontSize = fs;
             t.alignment = TextAlignmentOptions.Center;

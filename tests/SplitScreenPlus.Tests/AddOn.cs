@@ -39,6 +39,10 @@ public static class AddOn
         }
     }
 
+    // A key or pad button pressed for one frame and released the next.
+    public static void Tap(UnityEngine.InputSystem.Key k) { UnityEngine.Host.Press(k); UnityEngine.Host.Step(); UnityEngine.Host.Release(k); UnityEngine.Host.Step(); }
+    public static void Tap(UnityEngine.InputSystem.Gamepad g, UnityEngine.InputSystem.GamepadButton b) { UnityEngine.Host.Press(g, b); UnityEngine.Host.Step(); UnityEngine.Host.Release(g, b); UnityEngine.Host.Step(); }
+
     // Every log line so far, "[Level  :Source] message".
     public static string[] Log => BepInEx.Logging.Logger.Snapshot();
 

@@ -15,6 +15,7 @@ using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.UI;
 using Xunit;
+using static SplitScreenPlus.Tests.AddOn;
 
 namespace SplitScreenPlus.Tests;
 
@@ -57,9 +58,6 @@ public class OnlineTests : IDisposable
         foreach (var d in InputSystem.devices.ToArray().Except(_devices)) InputSystem.RemoveDevice(d);
         Host.Frames(15, 0.5f);
     }
-
-    static void Tap(Key k) { Host.Press(k); Host.Step(); Host.Release(k); Host.Step(); }
-    static void Tap(Gamepad g, GamepadButton b) { Host.Press(g, b); Host.Step(); Host.Release(g, b); Host.Step(); }
 
     GameObject Make(string name, Transform parent = null, bool active = true)
     {

@@ -13,6 +13,7 @@ using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.UI;
 using Xunit;
+using static SplitScreenPlus.Tests.AddOn;
 
 namespace SplitScreenPlus.Tests;
 
@@ -51,7 +52,6 @@ public sealed class TwoMonitorsTests : IDisposable
 
     static void Click(string name) => SetupScreen.root.transform.Find(name).GetComponent<Button>().onClick.Invoke();
     static string TwoLabel() => SetupScreen.root.transform.Find("TwoMonitors").GetComponentInChildren<TextMeshProUGUI>(true).text;
-    static void Tap(Key k) { Host.Press(k); Host.Step(); Host.Release(k); Host.Step(); }
     static Rect[] Rects(int n) => Enumerable.Range(1, n).Select(Split.RectFor).ToArray();
     static string State() => $"{Win()} {Screen.width} {string.Join(" ", Rects(4))}";
 
@@ -69,14 +69,7 @@ public sealed class TwoMonitorsTests : IDisposable
         Runner.I.BeginSetup(null);
         Host.Step();
         Click("JoinKeyboard");
-        for (int i = 0; i < pads; i++)
-        {
-            var pad = InputSystem.AddDevice<Gamepad>("Pad " + (i + 2));
-            Host.Press(pad, GamepadButton.South);
-            Host.Step();
-            Host.Release(pad, GamepadButton.South);
-            Host.Step();
-        }
+        for (int i = 0; i < pads; i++) Tap(InputSystem.AddDevice<Gamepad>("Pad " + (i + 2)), GamepadButton.South);
         Click("Start");
         Host.Step();
     }
