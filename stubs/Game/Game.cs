@@ -82,11 +82,7 @@ public class PauseMenuMainPage : MonoBehaviour
     Button m_inviteButton;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    void OnEnable()
-    {
-        // The game lays out its buttons here; the invite button only works in an online room.
-        if (m_inviteButton != null) m_inviteButton.interactable = PhotonNetwork.InRoom && !PhotonNetwork.OfflineMode;
-    }
+    void OnEnable() { }
 
     void OnResumeClicked() => gameObject.SetActive(false);
 }
