@@ -24,7 +24,6 @@ namespace PeakSplitScreen
         public int beganFrame;
         public BaseInputModule menuInput;
         bool _open;
-        (Step step, int count, bool vertical) _shown;
 
         void Awake()
         {
@@ -84,8 +83,8 @@ namespace PeakSplitScreen
                     }
                 }
             }
-            // Shows again whenever what is on screen changed (also when it changed outside this method).
-            if (_open && _shown != (step, joined.Count, vertical)) Show();
+            // Lays the screen out again every frame, so changes made outside this method show too.
+            if (_open) Show();
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -113,11 +112,7 @@ namespace PeakSplitScreen
             if (menuInput != null) menuInput.enabled = false;
         }
 
-        void Show()
-        {
-            _shown = (step, joined.Count, vertical);
-            SetupScreen.Show((int)step, joined, vertical);
-        }
+        void Show() => SetupScreen.Show((int)step, joined, vertical);
     }
 
     public class Ribbon
@@ -152,8 +147,8 @@ namespace PeakSplitScreen
             bool layout = step == 2;
             side.rt.gameObject.SetActive(layout);
             stacked.rt.gameObject.SetActive(layout);
-            Highlight(side, layout && vertical);
-            Highlight(stacked, layout && !vertical);
+            Highlight(side, layout && vertical, "SIDE BY SIDE");
+            Highlight(stacked, layout && !vertical, "TOP AND BOTTOM");
             start.text.text = layout ? "PLAY" : joined.Count >= 2 ? "START" : "WAITING FOR PLAYERS";
             sub.text = layout ? "PLAYER 1: CHOOSE A LAYOUT" : $"PRESS A TO JOIN ({joined.Count}/4)";
             hint.text = layout ? "LEFT / RIGHT: LAYOUT     A / START: PLAY     B: BACK" : "START: CONTINUE (2+ PLAYERS)     B: BACK";
@@ -221,8 +216,10 @@ namespace PeakSplitScreen
             return t;
         }
 
-        static void Highlight(Ribbon r, bool on)
+        // The chosen ribbon: opaque, enlarged and its label framed by arrow marks.
+        static void Highlight(Ribbon r, bool on, string label)
         {
+            r.text.text = on ? $"‹  {label}  ›" : label;
             var img = r.rt.GetComponent<Image>();
             var c = img.color;
             c.a = on ? 1f : .4f;

@@ -129,12 +129,18 @@ public sealed class TwoMonitorsTests : IDisposable
         Assert.Equal(before, Win());
     }
 
-    [Fact] // Four joined with two monitors go to the layout step; one monitor or not Windows: a warning and off.
+    [Fact] // Four joined with two monitors go to the layout step, the switch shows its ribbons; one monitor or not Windows: a warning and off.
     public void Four_players_pick_a_layout_and_one_monitor_or_not_Windows_stay_off()
     {
         Monitors(Two);
         Join(3);
         Assert.Equal((Runner.Step.Layout, false), (Runner.I.step, Split.requested));
+        if (TwoLabel() == "TWO MONITORS: ON") { Click("TwoMonitors"); Host.Step(); }
+        Assert.False(SetupScreen.stacked.rt.gameObject.activeSelf);
+        Click("TwoMonitors");
+        Host.Step();
+        Assert.Equal("TWO MONITORS: ON", TwoLabel());
+        Assert.True(SetupScreen.side.rt.gameObject.activeSelf && SetupScreen.stacked.rt.gameObject.activeSelf);
         Runner.I.Close();
 
         Monitors(null);
