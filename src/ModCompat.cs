@@ -4,7 +4,8 @@
  * this one. Each wrapped mod's behaviours get their own Update and LateUpdate hooked: while split
  * screen runs with two or more seats, a call runs once per seat inside that seat's context (the
  * split mod's Ctx.Enter), the other seats first and player 1 last, and the seat current before is
- * entered again afterwards. FitModCanvases puts the wrapped mods' overlay HUDs on player 1's camera.
+ * entered again afterwards. FitModCanvases puts the wrapped mods' overlay HUDs on player 1's camera,
+ * and again on the new one when the camera it put them on is gone.
  */
 using System;
 using System.Collections.Generic;
@@ -29,6 +30,8 @@ internal static class ModCompat
     static MethodInfo _enter;
     // True while a hooked call runs for the seats, so the calls it makes run plainly.
     static bool _running;
+    // Canvases FitModCanvases put on a camera.
+    static readonly HashSet<Canvas> _fitted = new HashSet<Canvas>();
 
     internal static void Init(Harmony h)
     {
@@ -115,7 +118,8 @@ internal static class ModCompat
         return __exception;
     }
 
-    // Root overlay canvases holding a wrapped mod's component go on player 1's camera.
+    // Root overlay canvases holding a wrapped mod's component go on player 1's camera, as do those put on a
+    // camera here before once that camera is gone.
     internal static void FitModCanvases()
     {
         var cams = SplitAccess.Cams;
@@ -123,12 +127,14 @@ internal static class ModCompat
         if (cam == null || _wrapped.Count == 0) return;
         foreach (var c in UnityEngine.Object.FindObjectsByType<Canvas>(FindObjectsInactive.Exclude, FindObjectsSortMode.None))
         {
-            if (c == null || !c.isRootCanvas || c.renderMode != RenderMode.ScreenSpaceOverlay) continue;
+            if (c == null || !c.isRootCanvas) continue;
+            if (c.renderMode != RenderMode.ScreenSpaceOverlay && !(_fitted.Contains(c) && c.worldCamera == null)) continue;
             if (!c.GetComponentsInChildren<MonoBehaviour>(true).Any(b => b != null && _wrapped.Contains(b.GetType().Assembly))) continue;
             c.renderMode = RenderMode.ScreenSpaceCamera;
             c.worldCamera = cam;
             // Close to the camera, so the world doesn't hide the HUD.
             c.planeDistance = cam.nearClipPlane + 0.05f;
+            _fitted.Add(c);
             Plugin.Log.LogInfo($"Other mods: {c.name} is on player 1's view.");
         }
     }

@@ -56,7 +56,7 @@ public class ModCompatTests : IDisposable
     }
 
     // Job 12: each frame the mod's Update sees seat 2's character, then seat 1's, and the seat current before is
-    // current again; its overlay canvas goes on Cams[1], the split mod's own HUDs stay as they are.
+    // current again; its overlay canvas goes on Cams[1], again after a restart, the split mod's own HUDs stay as they are.
     [Fact]
     public void Other_mod_runs_per_seat_and_its_hud_sits_in_player_1s_view()
     {
@@ -71,6 +71,13 @@ public class ModCompatTests : IDisposable
         Assert.Equal(RenderMode.ScreenSpaceCamera, Hud.renderMode);
         Assert.Same(Split.cams[1], Hud.worldCamera);
         Assert.All(Split.hudFrames, f => Assert.Equal(RenderMode.ScreenSpaceOverlay, f.Item2.renderMode));
+
+        Split.RequestStop();
+        Host.Frames(2);
+        Split.Request(_pads, true);
+        Host.Frames(5, 0.5f);
+        Assert.True(Split.cams[1] != null);
+        Assert.Same(Split.cams[1], Hud.worldCamera);
     }
 
     // A throwing Update still runs for every seat, is reported once, and the seat before is current again.
