@@ -305,6 +305,10 @@ namespace SplitScreenPlus
             // Runs after the base Stop; a Stop without online guests leaves everything untouched.
             if (!_active) return;
             _active = false;
+            // Our guests leave the room's player list, and the room callbacks hear it, as friends' guests do.
+            var room = PhotonNetwork.CurrentRoom;
+            foreach (var a in _guestActors)
+                if (room?.GetPlayer(a) is { } p) { Guests.Each(cb => cb.OnPlayerLeftRoom(p)); room.RemovePlayer(p); }
             _guestActors.Clear();
             try
             {

@@ -120,7 +120,7 @@ internal static class TwoScreens
 			if (Keyboard.current != null
 				&& Keyboard.current[System.Enum.TryParse<Key>(
 					Plugin.AddPlayersKey.Value, true, out var online) ? online : Key.Insert].wasPressedThisFrame
-				&& Online.InOnlineRoom && !JoinScreen.Open)
+				&& Online.InOnlineRoom && !JoinScreen.Open && !SplitAccess.Active)
 				Online.OpenSetup();
 			try { InputPrompts.Tick(); }
 			catch (System.Exception e) { Plugin.Log.LogWarning($"Button icons: {e.Message}"); }

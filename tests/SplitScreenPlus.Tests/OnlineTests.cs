@@ -102,7 +102,8 @@ public class OnlineTests : IDisposable
         return Split.players;
     }
 
-    // Job 8: Insert, keyboard + two pads, launch: guests 206/207 named, with ids and inputs, published; stop withdraws.
+    // Job 8: Insert, keyboard + two pads, launch: guests 206/207 named, with ids and inputs, published; stop withdraws
+    // them from the room, a relaunch puts the new guest there.
     [Fact]
     public void Insert_and_launch_add_the_pads_as_guests_of_the_online_room()
     {
@@ -128,6 +129,8 @@ public class OnlineTests : IDisposable
         Assert.Contains(RoomServer.Sent, o => o.Code == PhotonNetwork.DestroyEvent && Equals(o.Content, id));
         Assert.DoesNotContain(Character.AllCharacters, c => c.refs.view.OwnerActorNr > 200);
         Assert.Empty((int[])mine["SSPg"]);
+        Assert.Equal(new[] { 1 }, PhotonNetwork.PlayerList.Select(p => p.ActorNumber));
+        Assert.Same(Launch(1)[2], PhotonNetwork.CurrentRoom.GetPlayer(206));
     }
 
     // Guests' props stay local, RPCs/user ids rewritten, forwarded events run in their seat, no mic; PreMasterClient offline only.
@@ -175,7 +178,7 @@ public class OnlineTests : IDisposable
         Assert.All(guests, c => Assert.True(c.GetComponent<Recorder>() is { TransmitEnabled: false, RecordingEnabled: false }));
     }
 
-    // Insert before spawning or while split is on: the reason shown 7 s; "Adding..." while guests are made.
+    // Insert before spawning: the reason shown 7 s; "Adding..." while guests are made; while split is on Insert does nothing.
     [Fact]
     public void Refusals_and_the_adding_status_show_on_screen()
     {
@@ -193,14 +196,14 @@ public class OnlineTests : IDisposable
         Launch(1);
         Assert.Equal(new object[] { "Adding split-screen players..." }, _probe.Status);
         Tap(Key.Insert);
-        Assert.Contains("Can't add split-screen players: split screen is already on", GUI.Drawn);
+        Assert.DoesNotContain(GUI.Drawn, s => s.StartsWith("Can't"));
+        Assert.False(SetupScreen.root.activeSelf);
     }
 
-    // Job 9: the button below invite, once; shown only online, open, split off; its click resumes and opens the join screen.
+    // Job 9: the button below invite, once (first built offline); shown only online, open, split off; its click resumes and opens the join screen.
     [Fact]
     public void Pause_menu_button_adds_players_in_an_open_online_room()
     {
-        Join();
         var page = Make("Page", null, false);
         var list = Make("Buttons", page.transform).transform;
         var invite = Make("Invite", list).AddComponent<Button>();
@@ -217,16 +220,19 @@ public class OnlineTests : IDisposable
             return add.gameObject.activeSelf;
         }
 
+        RoomServer.Join(false);
+        Assert.False(Shown());
+        Join();
         Assert.True(Shown());
         Assert.True(Shown());
-        list.GetChild(1).GetComponent<Button>().onClick.Invoke();
+        var add = list.GetChild(1).GetComponent<Button>();
+        Assert.True(add.interactable);
+        add.onClick.Invoke();
         Assert.False(page.activeSelf);
         Assert.True(SetupScreen.root.activeSelf);
         Runner.I.Close();
 
         RoomServer.Room.IsOpen = false;
-        Assert.False(Shown());
-        RoomServer.Join(false);
         Assert.False(Shown());
         RoomServer.Join(true, "Host", "hid");
         Launch(1);
