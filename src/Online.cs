@@ -45,7 +45,7 @@ namespace SplitScreenPlus
         static readonly List<int> _guestActors = new List<int>();   // guest seat i>=2 → this actor
         /// <summary>
         /// _active runs from guest creation until the base Stop has finished; _starting is true
-        /// only while Launch_Prefix runs Begin.
+        /// from Launch_Prefix's Begin until OnGUI has drawn the status once.
         /// </summary>
         static bool _active, _starting;
         /// <summary>
@@ -187,8 +187,7 @@ namespace SplitScreenPlus
                 _starting = true;
                 AccessTools.Method(_split, "Begin").Invoke(null, null);   // add players to this game
             }
-            catch (Exception e) { ShowError("Online split screen failed to start: " + (e.InnerException?.Message ?? e.Message)); }
-            finally { _starting = false; }
+            catch (Exception e) { _starting = false; ShowError("Online split screen failed to start: " + (e.InnerException?.Message ?? e.Message)); }
             // The base Launch is skipped even when starting failed; ShowError keeps the error on
             // screen.
             return false;
@@ -399,7 +398,7 @@ namespace SplitScreenPlus
 
         internal static void Tick() { }
 
-        // ---- "adding players" message while Begin runs + error messages ----
+        // ---- "adding players" message once Begin has run + error messages ----
         internal static string Status =>
             _starting ? "Adding split-screen players..."
             : (Time.unscaledTime < _errorUntil ? _error : null);
@@ -419,6 +418,8 @@ namespace SplitScreenPlus
             GUI.DrawTexture(r, Texture2D.whiteTexture);
             GUI.color = Color.white;
             GUI.Label(r, s, style);
+            // Begin ran inside one frame, so the "adding" status is cleared once a repaint has shown it.
+            if (Event.current.type == EventType.Repaint) _starting = false;
         }
 
     }

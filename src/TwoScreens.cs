@@ -83,7 +83,7 @@ internal static class TwoScreens
 		private void OnGUI()
 		{
 			try { Online.OnGUI(); }
-			catch { }
+			catch (System.Exception e) { Plugin.Log.LogWarning($"Online: {e.Message}"); }
 		}
 
 		private void Start()

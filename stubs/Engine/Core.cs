@@ -632,6 +632,14 @@ public static partial class GUI
     public static void Label(Rect position, string text, GUIStyle style) => Drawn.Add(text);
 }
 
+// The IMGUI event being handled: one repaint pass a frame.
+public enum EventType { Repaint }
+public partial class Event
+{
+    public static Event current { get; } = new Event();
+    public EventType type => EventType.Repaint;
+}
+
 // Host side: drives frames, input, screen, platform and quitting.
 public static partial class Host
 {

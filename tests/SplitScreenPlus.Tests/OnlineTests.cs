@@ -19,11 +19,12 @@ using static SplitScreenPlus.Tests.AddOn;
 
 namespace SplitScreenPlus.Tests;
 
-// Records the seat its RPC ran in and the add-on's status as players enter.
+// Records the seat its RPC ran in, the add-on's status as players enter and the labels drawn each frame.
 public class Probe : MonoBehaviour, IInRoomCallbacks
 {
     public readonly List<int> Seats = new();
-    public readonly List<object> Status = new();
+    public readonly List<object> Status = new(), Drawn = new();
+    void OnGUI() => Drawn.AddRange(GUI.Drawn);
     [PunRPC] void Ping() => Seats.Add(Ctx.Cur);
     public void OnPlayerEnteredRoom(Player p) => Status.Add(typeof(Plugin).Assembly.GetType("SplitScreenPlus.Online")
         .GetProperty("Status", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null));
@@ -178,7 +179,8 @@ public class OnlineTests : IDisposable
         Assert.All(guests, c => Assert.True(c.GetComponent<Recorder>() is { TransmitEnabled: false, RecordingEnabled: false }));
     }
 
-    // Insert before spawning: the reason shown 7 s; "Adding..." while guests are made; while split is on Insert does nothing.
+    // Insert before spawning: the reason shown 7 s; "Adding..." while guests are made and drawn once; while split is on
+// Insert does nothing.
     [Fact]
     public void Refusals_and_the_adding_status_show_on_screen()
     {
@@ -195,6 +197,8 @@ public class OnlineTests : IDisposable
         Join();
         Launch(1);
         Assert.Equal(new object[] { "Adding split-screen players..." }, _probe.Status);
+        Assert.Contains("Adding split-screen players...", _probe.Drawn);
+        Assert.DoesNotContain("Adding split-screen players...", GUI.Drawn);
         Tap(Key.Insert);
         Assert.DoesNotContain(GUI.Drawn, s => s.StartsWith("Can't"));
         Assert.False(SetupScreen.root.activeSelf);
