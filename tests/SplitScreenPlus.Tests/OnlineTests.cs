@@ -180,7 +180,7 @@ public class OnlineTests : IDisposable
     }
 
     // Insert before spawning: the reason shown 7 s; "Adding..." while guests are made and drawn once; while split is on
-// Insert does nothing.
+    // Insert does nothing.
     [Fact]
     public void Refusals_and_the_adding_status_show_on_screen()
     {
