@@ -47,7 +47,7 @@ static class MainOnly {
         System.Collections.IEnumerable all = SplitAccess.HudFrames;
         if (all != null) {
             foreach (object frame in all) {
-                Canvas cv = SplitAccess.ReadFrame(frame).Item1;
+                Canvas cv = SplitAccess.ReadFrame(frame).canvas;
                 if (cv != null) {
                     frames.Add(cv);
                 }
@@ -129,10 +129,8 @@ static class MainOnly {
         // If the size changed, children moved earlier get only the difference. For example, going
         // from (960, 540) to (1280, 720) adds (320, 180).
         foreach (UnityEngine.Transform k in w) {
-            {
-                if (!(k is RectTransform) && _shifted.TryGetValue(k, out Vector2 old))
-                    if (old != half) { k.localPosition += (Vector3)(half - old); _shifted[k] = half; }
-            }
+            if (!(k is RectTransform) && _shifted.TryGetValue(k, out Vector2 old))
+                if (old != half) { k.localPosition += (Vector3)(half - old); _shifted[k] = half; }
         }
     }
 
