@@ -91,14 +91,14 @@ namespace SplitScreenPlus;
             // letter.
             bool typing = JoinScreen.TypingName();
             // On step 2 space presses the pad's south button.
-            bool charSelect = JoinScreen.Step() == 2;
+            bool layoutStep = JoinScreen.Step() == 2;
             // Elsewhere space joins the keyboard.
-            if (!charSelect && !typing && k.spaceKey.wasPressedThisFrame) {
+            if (!layoutStep && !typing && k.spaceKey.wasPressedThisFrame) {
                 JoinScreen.JoinKeyboard();
             }
             // Joining uses wasPressedThisFrame and fires once per press, but south uses isPressed
             // and stays held for as long as space is down.
-            if (!typing && charSelect && k.spaceKey.isPressed) {
+            if (!typing && layoutStep && k.spaceKey.isPressed) {
                 s = s.WithButton(GamepadButton.South);
             }
             // Enter presses start.
@@ -178,17 +178,17 @@ namespace SplitScreenPlus;
                 keep.Add(Mouse.current);
             }
             keep.Add(Pad);
-            PlayerInput pin = SplitAccess.PlayerInput;
-            if (pin != null && pin.actions != null) {
+            PlayerInput input = SplitAccess.PlayerInput;
+            if (input != null && input.actions != null) {
                 // InputControlScheme is a struct, so when no scheme supports the keyboard
                 // FirstOrDefault gives a default with a null name, which the check below skips.
-                InputControlScheme scheme = pin.actions.controlSchemes.FirstOrDefault(
+                InputControlScheme scheme = input.actions.controlSchemes.FirstOrDefault(
                     s => s.SupportsDevice(Keyboard.current));
                 if (!string.IsNullOrEmpty(scheme.name)) {
                     try {
                         // Only the keyboard and mouse are paired with the scheme; if switching
                         // throws, it is logged and the device limit below is still applied.
-                        pin.SwitchCurrentControlScheme(scheme.name,
+                        input.SwitchCurrentControlScheme(scheme.name,
                             keep.Where(d => d != Pad).ToArray());
                     } catch (Exception e) {
                         Plugin.Log.LogWarning($"Keyboard scheme switch: {e.Message}");

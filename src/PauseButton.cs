@@ -64,8 +64,8 @@ namespace SplitScreenPlus
                 txt.text = "ADD SPLIT-SCREEN PLAYERS";
             // if the parent has a layout group, the buttons stack and our sibling position does the offset
             if (invite.transform.parent.GetComponent<LayoutGroup>() == null
-                && go.transform is RectTransform field && invite.transform is RectTransform inviteRt)
-                field.anchoredPosition = inviteRt.anchoredPosition - new Vector2(0, inviteRt.rect.height * 1.15f);
+                && go.transform is RectTransform buttonRt && invite.transform is RectTransform inviteRt)
+                buttonRt.anchoredPosition = inviteRt.anchoredPosition - new Vector2(0, inviteRt.rect.height * 1.15f);
             // A fresh click event drops the listeners copied from the invite button. Closing the
             // menu is tried first and its failure is ignored, so the setup screen still opens.
             var b = go.GetComponent<Button>();

@@ -96,10 +96,10 @@ namespace SplitScreenPlus
             PauseButton.Patch(H);       // "Add split-screen players" in the pause menu
 
             // A hidden object that survives scene loads carries the two-monitor driver.
-            var goImpl = new GameObject("SplitScreenPlus");
-            UnityEngine.Object.DontDestroyOnLoad(goImpl);
-            goImpl.hideFlags = HideFlags.HideAndDontSave;
-            goImpl.AddComponent<TwoScreens.Driver>();
+            var go = new GameObject("SplitScreenPlus");
+            UnityEngine.Object.DontDestroyOnLoad(go);
+            go.hideFlags = HideFlags.HideAndDontSave;
+            go.AddComponent<TwoScreens.Driver>();
 
             Log.LogInfo($"{Name} {Version} loaded. Keyboard player 1: {KeyboardPlayer1.Value}. " +
                              $"Two monitors: {TwoMonitors.Value} ({Display.displays.Length} display(s) found, {TwoMonitorKey.Value} toggles).");

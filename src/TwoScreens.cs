@@ -119,7 +119,7 @@ internal static class TwoScreens
 			// an online room.
 			if (Keyboard.current != null
 				&& Keyboard.current[System.Enum.TryParse<Key>(
-					Plugin.AddPlayersKey.Value, true, out var online) ? online : Key.Insert].wasPressedThisFrame
+					Plugin.AddPlayersKey.Value, true, out var addKey) ? addKey : Key.Insert].wasPressedThisFrame
 				&& Online.InOnlineRoom && !JoinScreen.Open && !SplitAccess.Active)
 				Online.OpenSetup();
 			try { InputPrompts.Tick(); }
