@@ -92,27 +92,27 @@ namespace SplitScreenPlus
                 return;
             }
 
-            P(h, AccessTools.Method(_split, "Begin"), "Begin_Prefix");                         // split start
-            P(h, _stop, "Stop_Prefix", "Stop_Postfix");                                        // split end
-            P(h, AccessTools.Method(SplitAccess.Runner, "Launch"), "Launch_Prefix");           // join screen Start
+            Hook(h, AccessTools.Method(_split, "Begin"), "Begin_Prefix");                         // split start
+            Hook(h, _stop, "Stop_Prefix", "Stop_Postfix");                                        // split end
+            Hook(h, AccessTools.Method(SplitAccess.Runner, "Launch"), "Launch_Prefix");           // join screen Start
             // Runs first among the prefixes on RPC, so the target is rewritten before other hooks
             // see it.
-            P(h, AccessTools.Method(typeof(PhotonNetwork), "RPC",
+            Hook(h, AccessTools.Method(typeof(PhotonNetwork), "RPC",
                 new[] { typeof(PhotonView), typeof(string), typeof(RpcTarget), typeof(Photon.Realtime.Player),
                         typeof(bool), typeof(object[]) }), "Rpc_Prefix", null, true);
-            P(h, AccessTools.Method(AccessTools.TypeByName("PeakSplitScreen.Net"), "PreMasterClient"),
+            Hook(h, AccessTools.Method(AccessTools.TypeByName("PeakSplitScreen.Net"), "PreMasterClient"),
                 "PreMasterClient_Prefix");
             // Runs last among the prefixes, so the rewritten id is the one the original method
             // receives.
-            P(h, AccessTools.Method(typeof(Player), "AssignUserID"), "AssignUserID_Prefix", null, false, true);
-            P(h, AccessTools.Method(typeof(Photon.Realtime.Player), "SetCustomProperties"), "SetProps_Prefix");
+            Hook(h, AccessTools.Method(typeof(Player), "AssignUserID"), "AssignUserID_Prefix", null, false, true);
+            Hook(h, AccessTools.Method(typeof(Photon.Realtime.Player), "SetCustomProperties"), "SetProps_Prefix");
 
             // A player counts as our own guest only while split is active and its actor is in
             // _guestActors.
             Guests.IsOwnGuest = a => _active && _guestActors.Contains(a);
             Guests.RunForOwnGuest = RunForGuest;
         }
-        static void P(Harmony h, System.Reflection.MethodBase m, string pre = null, string post = null,
+        static void Hook(Harmony h, System.Reflection.MethodBase m, string pre = null, string post = null,
             bool first = false, bool last = false)
         {
             // Priority.Last or Priority.First when asked for; otherwise -1, the value
@@ -126,7 +126,7 @@ namespace SplitScreenPlus
         }
 
         // ---- split control from outside ----
-        static T S<T>(System.Reflection.FieldInfo f) => (T)f.GetValue(null);
+        static T Read<T>(System.Reflection.FieldInfo f) => (T)f.GetValue(null);
         /// <summary>
         /// Cur is the seat whose player context is active, and Enter switches to another seat.
         /// </summary>
@@ -203,11 +203,11 @@ namespace SplitScreenPlus
         static bool Begin_Prefix()
         {
             if (!InOnlineRoom) return true;
-            int count = S<int>(_count);
-            var actor = S<int[]>(_actor);
-            var pads = S<UnityEngine.InputSystem.Gamepad[]>(_pads);
-            var players = S<Photon.Realtime.Player[]>(_players);
-            var actions = S<UnityEngine.InputSystem.InputActionAsset[]>(_actions);
+            int count = Read<int>(_count);
+            var actor = Read<int[]>(_actor);
+            var pads = Read<UnityEngine.InputSystem.Gamepad[]>(_pads);
+            var players = Read<Photon.Realtime.Player[]>(_players);
+            var actions = Read<UnityEngine.InputSystem.InputActionAsset[]>(_actions);
             var room = PhotonNetwork.CurrentRoom;
             _host = PhotonNetwork.LocalPlayer;
 
@@ -266,7 +266,7 @@ namespace SplitScreenPlus
                 Guests.Each(cb => cb.OnPlayerEnteredRoom(p));
             }
             // Who's a guest, so every friend's client can re-create them.
-            var props = new Hashtable { { "SSPg", _guestActors.ToArray() }, { "SSPn", names.ToArray() } };
+            var props = new Hashtable { { Guests.KeyGuests, _guestActors.ToArray() }, { Guests.KeyNames, names.ToArray() } };
             // SSPn lists the names in the same order as SSPg, one entry per seat starting from
             // seat 2.
             _host.SetCustomProperties(props);
@@ -314,7 +314,7 @@ namespace SplitScreenPlus
                 // An empty SSPg tells friends' clients there are no guests any more. Failures here
                 // are ignored so the stop still completes.
                 if (InOnlineRoom && _host != null)
-                    _host.SetCustomProperties(new Hashtable { { "SSPg", Array.Empty<int>() } });
+                    _host.SetCustomProperties(new Hashtable { { Guests.KeyGuests, Array.Empty<int>() } });
             }
             catch { }
             Plugin.Log.LogInfo("Online split screen stopped.");
@@ -349,15 +349,13 @@ namespace SplitScreenPlus
                 // Stores the values on the guest's player object without sending anything.
                 AccessTools.Method(typeof(Photon.Realtime.Player), "InternalCacheProperties")
                            .Invoke(__instance, new object[] { propertiesToSet });
-                var p = __instance;
-                var changed = propertiesToSet;
-                Guests.Each(cb => cb.OnPlayerPropertiesUpdate(p, changed));
+                Guests.Each(cb => cb.OnPlayerPropertiesUpdate(__instance, propertiesToSet));
                 // re-announce the per-player detail list (host's properties now)
                 var detail = new Hashtable();
                 // The full current set is copied, not just the change; for actor 206 it is
                 // published under SSPp206, so friends get every value at once.
                 foreach (System.Collections.DictionaryEntry e in __instance.CustomProperties) detail[e.Key] = e.Value;
-                _host?.SetCustomProperties(new Hashtable { { "SSPp" + __instance.ActorNumber, detail } });
+                _host?.SetCustomProperties(new Hashtable { { Guests.KeyProps + __instance.ActorNumber, detail } });
             }
             catch (Exception e) { Plugin.Log.LogWarning("Online: guest details: " + e.Message); }
             // Reported as sent, and the original is skipped, even when caching failed.
@@ -379,7 +377,7 @@ namespace SplitScreenPlus
             // is the id minus 900000000.
             if (!_active || userID < 900000002UL || userID > 900000004UL) return;
             int seat = (int)(userID - 900000000UL);
-            int[] actor = S<int[]>(_actor);
+            int[] actor = Read<int[]>(_actor);
             // Example: 900000003 gives seat 3; with actor[3] = 207 the id becomes 900000000207. A
             // seat beyond the actor array keeps its id.
             if (seat < actor.Length) userID = 900000000000UL + (ulong)actor[seat];
