@@ -1,4 +1,4 @@
-// Another author's plug-in, for the tests of job 12: its behaviour, on an overlay canvas of its own, records the
+// Another author's plug-in, for the other-mods tests: its behaviour, on an overlay canvas of its own, records the
 // local character at each Update. With its setting Test/Drive on (example host runs) it starts offline split
 // screen for two pads and logs what each Update saw.
 using System.Collections.Generic;

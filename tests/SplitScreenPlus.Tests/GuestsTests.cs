@@ -1,4 +1,4 @@
-// Job 10 (friends' guests): another PC's split-screen guests, listed on its host's properties, join and leave
+// Friends' guests: another PC's split-screen guests, listed on its host's properties, join and leave
 // this client's room; events to them go through their host.
 using System;
 using System.Collections.Generic;

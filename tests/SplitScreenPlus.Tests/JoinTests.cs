@@ -1,4 +1,4 @@
-// Jobs 2, 3 and 5 (keyboard & mouse as player 1, the join screen by mouse, player names), driven as the program
+// Keyboard & mouse as player 1, the join screen by mouse and player names, driven as the program
 // drives them: keys and pad buttons through Host, clicks on the screen's buttons, the room server.
 using System;
 using System.Collections.Generic;
@@ -80,7 +80,7 @@ public class JoinTests : IDisposable
     static RectTransform Child(string name) => (RectTransform)SetupScreen.root.transform.Find(name);
     static TMP_InputField Box(int seat) => Child("Name" + seat).GetComponent<TMP_InputField>();
 
-    [Fact] // Job 2: keys join, continue, pick the layout and launch; split screen then keeps player 1 on keyboard and mouse.
+    [Fact] // Keys join, continue, pick the layout and launch; split screen then keeps player 1 on keyboard and mouse.
     public void Keyboard_and_mouse_play_as_player_1()
     {
         Offline();
@@ -115,7 +115,7 @@ public class JoinTests : IDisposable
         Assert.Equal(new InputDevice[] { a }, Split.actions[2].devices.Value.ToArray());
     }
 
-    [Fact] // Job 2 branches: Space while a name box is focused joins nothing; a close without the keyboard removes its pad.
+    [Fact] // Space while a name box is focused joins nothing; a close without the keyboard removes its pad.
     public void Typing_space_or_closing_without_the_keyboard()
     {
         var a = Pad("Pad A");
@@ -135,7 +135,7 @@ public class JoinTests : IDisposable
         Assert.DoesNotContain(InputSystem.devices, d => d.name == Kb);
     }
 
-    [Fact] // Job 3: Start, layout ribbons, keyboard button, a name box and Back by mouse; captions per step and room.
+    [Fact] // Start, layout ribbons, keyboard button, a name box and Back by mouse; captions per step and room.
     public void Join_screen_works_by_mouse()
     {
         Offline();
@@ -180,7 +180,7 @@ public class JoinTests : IDisposable
         Assert.StartsWith("PLAYER 1: JOIN FIRST", SetupScreen.hint.text);
     }
 
-    [Fact] // Job 5: the config's names become the split players' nicknames at start; a blank one keeps the mod's.
+    [Fact] // The config's names become the split players' nicknames at start; a blank one keeps the mod's.
     public void Config_names_name_the_split_players()
     {
         Name(2).Value = " Bo ";

@@ -1,4 +1,4 @@
-// Job 1 (Load): the loader starts the add-on with its settings, hooks and driver; without the split mod the
+// Load: the loader starts the add-on with its settings, hooks and driver; without the split mod the
 // example host still starts friends' guests.
 using System;
 using System.Collections.Generic;

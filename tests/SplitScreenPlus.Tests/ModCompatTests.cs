@@ -1,4 +1,4 @@
-// Job 12 (other mods): another plug-in, loaded from its own file, runs per player while split screen is on and its
+// Other mods: another plug-in, loaded from its own file, runs per player while split screen is on and its
 // overlay HUD goes on player 1's view; Skip parts and Enabled=false leave it alone (example host runs).
 using System;
 using System.Collections.Generic;
@@ -55,7 +55,7 @@ public class ModCompatTests : IDisposable
         Host.Step();
     }
 
-    // Job 12: each frame the mod's Update sees seat 2's character, then seat 1's, and the seat current before is
+    // Each frame the mod's Update sees seat 2's character, then seat 1's, and the seat current before is
     // current again; its overlay canvas goes on Cams[1], again after a restart, the split mod's own HUDs stay as they are.
     [Fact]
     public void Other_mod_runs_per_seat_and_its_hud_sits_in_player_1s_view()

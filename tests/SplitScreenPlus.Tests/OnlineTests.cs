@@ -1,4 +1,4 @@
-// Jobs 8 and 9: online split screen from the Insert key, its rules and refusals; the pause-menu button.
+// Online split screen from the Insert key, its rules and refusals; the pause-menu button.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -103,7 +103,7 @@ public class OnlineTests : IDisposable
         return Split.players;
     }
 
-    // Job 8: Insert, keyboard + two pads, launch: guests 206/207 named, with ids and inputs, published; stop withdraws
+    // Insert, keyboard + two pads, launch: guests 206/207 named, with ids and inputs, published; stop withdraws
     // them from the room, a relaunch puts the new guest there.
     [Fact]
     public void Insert_and_launch_add_the_pads_as_guests_of_the_online_room()
@@ -204,7 +204,7 @@ public class OnlineTests : IDisposable
         Assert.False(SetupScreen.root.activeSelf);
     }
 
-    // Job 9: the button below invite, once (first built offline); shown only online, open, split off; its click resumes and opens the join screen.
+    // The button below invite, once (first built offline); shown only online, open, split off; its click resumes and opens the join screen.
     [Fact]
     public void Pause_menu_button_adds_players_in_an_open_online_room()
     {

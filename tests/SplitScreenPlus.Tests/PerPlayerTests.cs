@@ -1,4 +1,4 @@
-// Jobs 6, 7 and 11: player 1's TFA info reaches the split players, button icons are drawn per seat, and an item
+// Player 1's TFA info reaches the split players, button icons are drawn per seat, and an item
 // eaten by a split player is released. Split screen is started through the join screen, keyboard as player 1.
 using System;
 using System.Collections.Generic;

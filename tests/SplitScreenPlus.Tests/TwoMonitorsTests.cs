@@ -1,4 +1,4 @@
-// Job 4 (Two monitors): the window over the main and the next monitor, seats placed on them, menus kept on
+// Two monitors: the window over the main and the next monitor, seats placed on them, menus kept on
 // the main one; off by the hotkey or on quit; one monitor or not Windows stays off.
 using System;
 using System.Collections.Generic;
@@ -82,7 +82,7 @@ public sealed class TwoMonitorsTests : IDisposable
         Assert.True(Split.Active);
     }
 
-    [Fact] // Job 4: chosen on the layout step, the window spans both monitors; Home in the game undoes it all.
+    [Fact] // Chosen on the layout step, the window spans both monitors; Home in the game undoes it all.
     public void Two_monitors_chosen_on_the_join_screen_span_both_and_Home_turns_them_off()
     {
         Monitors(Two);
