@@ -17,7 +17,6 @@ using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.InputSystem.LowLevel;
 using UnityEngine.SceneManagement;
-using UnityEngine.UI;
 using Photon.Pun;
 
 namespace SplitScreenPlus;
